@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+
+namespace TorleMex.Storage
+{
+    public static class ItemCacheTracker
+    {
+        /// <summary>
+        /// Caches are keyed by their runtime type. Entries hold only weak references, so tracking
+        /// never keeps a cache alive, and dead entries are skipped but never removed from the
+        /// lists.
+        /// </summary>
+        static private readonly Dictionary<Type, List<Countable>> Caches = 
+            new Dictionary<Type, List<Countable>>();
+
+        private class Countable
+        {
+            public Func<int> CountFunc { get; set; }
+            public Action PurgeAction { get; set; }
+            public WeakReference Reference { get; set; } 
+        }
+
+        public static void Dump()
+        {
+            // Neither this method nor PurgeAll takes a lock, so the dictionary must not be changed
+            // by TrackCache while they are enumerating it.
+            foreach (Type t in Caches.Keys)
+            {
+                var caches = Caches[t];
+
+                if (caches.Count > 0)
+                    DumpCaches(caches, t);
+            }
+        }
+
+        public static void PurgeAll()
+        {
+            foreach (Type t in Caches.Keys)
+            {
+                var caches = Caches[t];
+
+                if (caches.Count > 0)
+                    PurgeCaches(caches, t);
+            }
+        }
+
+        public static void TrackCache<T, TItem> (ItemCache<TItem> co)
+            where T : ItemCache<TItem>
+            where TItem : IEquatable<TItem>
+        {
+            // The key is the concrete runtime type, not T, so subclasses are kept in separate
+            // lists.
+            Type type = co.GetType();
+
+            List<Countable> caches;
+
+            if (Caches.ContainsKey(type))
+            {
+                caches = Caches[type];
+            }
+            else
+            {
+                caches = new List<Countable>();
+                Caches.Add(type, caches);
+            }
+
+
+            WeakReference wr = new WeakReference(co);
+
+            caches.Add(
+                    new Countable
+                    {
+                        Reference = wr, CountFunc = () => CountCache<ItemCache<TItem>, TItem>(wr),
+                        PurgeAction = () => PurgeCache<ItemCache<TItem>, TItem>(wr)
+                    });
+        }
+
+        static private int CountCache<T, TItem>(WeakReference wr)
+                where T : ItemCache<TItem>
+                where TItem : IEquatable<TItem>
+        {
+            // The target can be collected between the IsAlive check and the Target read, so the
+            // check alone does not guarantee a non-null target.
+            if (wr.IsAlive)
+            {
+                T ic = (T)wr.Target;
+
+                return ic.Count;
+            }
+            else
+            {
+                return 0;
+            }
+        }
+
+        static private void PurgeCache<T, TItem>(WeakReference wr)
+                where T : ItemCache<TItem>
+                where TItem : IEquatable<TItem>
+        {
+            if (wr.IsAlive)
+            {
+                T ic = (T)wr.Target;
+
+                ic.Clear();
+            }
+        }
+
+        static private void DumpCaches (List<Countable> caches, Type t)
+        {
+            int iCacheCount = 0;
+            int iDeadCaches = 0;
+
+            foreach(Countable c in caches)
+            {
+                // This counter is incremented for caches that are alive, despite its name.
+                if (c.Reference.IsAlive)
+                {
+                    iDeadCaches++;
+
+                    if (c.CountFunc != null)
+                        iCacheCount += c.CountFunc();
+                }
+            }
+        }
+
+        static private void PurgeCaches(List<Countable> caches, Type t)
+        {
+            foreach (Countable c in caches)
+            {
+                if (c.Reference.IsAlive)
+                {
+                    if (c.PurgeAction != null)
+                        c.PurgeAction();
+                }
+            }
+        }
+    }
+}

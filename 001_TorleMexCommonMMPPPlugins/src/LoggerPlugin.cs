@@ -65,33 +65,33 @@ namespace TorleMex.Common.MMPPPlugins
             // time, sender, type and text.
             string message = string.Format("MMPP {0}: {1} {2} {3}", logEntry.Timestamp.ToLongTimeString(), logEntry.SenderName, logEntry.Type, logEntry.Message);
 
-            Logger.Severity severity = Logger.Severity.MESSAGE;
+            Logger.Severity severity = Logger.Severity.Information;
 
             // Maps the player's log levels onto the app's severities. Anything unmatched counts as
             // a plain message.
             switch (logEntry.Severity)
             {
                 case LogLevel.FAIL:
-                    severity = Logger.Severity.ERROR;
+                    severity = Logger.Severity.Error;
                     break;
 
                 case LogLevel.CRITICAL:
-                    severity = Logger.Severity.MESSAGE;
+                    severity = Logger.Severity.Information;
                     break;
 
-                // Debug and verbose entries share one debug severity.
+                // Debug and verbose entries share the Verbose severity.
                 case LogLevel.DEBUG:
                 case LogLevel.VERBOSE:
-                    severity = Logger.Severity.DEBUG;
+                    severity = Logger.Severity.Verbose;
                     break;
 
                 case LogLevel.WARN:
-                    severity = Logger.Severity.WARNING;
+                    severity = Logger.Severity.Warning;
                     break;
 
                 case LogLevel.INFO:
                 default:
-                    severity = Logger.Severity.MESSAGE;
+                    severity = Logger.Severity.Information;
                     break;
             }
 

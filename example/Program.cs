@@ -1,0 +1,62 @@
+using System;
+using System.Threading;
+using System.Windows;
+using TorleMex.Storage;
+
+namespace TorleMex.Example
+{
+    /// <summary>
+    /// Shows each part once, doing the host's part where a part waits for it.
+    /// </summary>
+    public static class Program
+    {
+        public static void Main()
+        {
+            ShowStorage();
+        }
+
+        private static void ShowStorage()
+        {
+            Console.WriteLine("== Storage");
+            var saved = new PersistentDictionary("example");
+            saved["greeting"] = "hello {world}";
+            saved["bytes"] = new byte[] { 1, 2, 3 };
+            var done = new AutoResetEvent(false);
+            saved.SaveCompleted += (s, e) => done.Set();
+            saved.Save();
+            done.WaitOne();
+            Settle();
+
+            var restored = new PersistentDictionary("example");
+            restored.RestoreCompleted += (s, e) => done.Set();
+            restored.Restore();
+            done.WaitOne();
+            foreach (var entry in restored)
+            {
+                var bytes = entry.Value as byte[];
+                Console.WriteLine("restored {0} = {1}", entry.Key, bytes != null ? BitConverter.ToString(bytes) : entry.Value);
+            }
+
+            var notification = new SharingNotification { GamerTag = "Example Gamer" };
+            Settle();
+            notification.SharingNotificationShown = true;
+            Settle();
+            var readBack = new SharingNotification { GamerTag = "Example Gamer" };
+            Settle();
+            Console.WriteLine("sharing notice shown for {0}: {1}", readBack.GamerTag, readBack.SharingNotificationShown);
+        }
+
+        /// <summary>
+        /// Waits until the dispatcher has run what is queued now, and what that queues in turn.
+        /// </summary>
+        private static void Settle()
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                var done = new ManualResetEventSlim();
+                Deployment.Current.Dispatcher.BeginInvoke(done.Set);
+                done.Wait();
+            }
+        }
+    }
+}

@@ -1,6 +1,9 @@
 using System;
 using System.Threading;
 using System.Windows;
+using Microsoft.SilverlightMediaFramework.Plugins.Primitives;
+using TorleMex.Common.MMPPPlugins;
+using TorleMex.LoggingLV;
 using TorleMex.Storage;
 
 namespace TorleMex.Example
@@ -12,7 +15,25 @@ namespace TorleMex.Example
     {
         public static void Main()
         {
+            ShowPlugin();
             ShowStorage();
+        }
+
+        /// <summary>
+        /// Does the player's part: loads the log writer and hands it three entries.
+        /// </summary>
+        private static void ShowPlugin()
+        {
+            Console.WriteLine("== Log-writer plug-in");
+            Logger.Settings.Level = Logger.Severity.Verbose;
+            Logger.Settings.WriteToConsole = true;
+            var plugin = new LoggerPlugin();
+            plugin.PluginLoaded += p => Console.WriteLine("plug-in loaded");
+            plugin.Load();
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "opened {sample}", Severity = LogLevel.INFO });
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Buffering", Message = "took 5 s", Severity = LogLevel.WARN });
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "failed to decode", Severity = LogLevel.FAIL });
+            Settle();
         }
 
         private static void ShowStorage()

@@ -1,9 +1,13 @@
-// Stand-in for the Silverlight runtime: the dispatcher, its timer, the application host, pages
-// and the navigation frame, with only the members that the parts call.
+// Stand-in for the Silverlight runtime: the dispatcher, its timer, the application host, pages,
+// the navigation frame and the application settings store, with only the members that the parts
+// call.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
 using System.Threading;
+using Microsoft.Xna.Framework.Storage;
 using System.Windows.Interop;
 using System.Windows.Navigation;
 using System.Windows.Threading;
@@ -173,6 +177,66 @@ namespace System.Windows.Navigation
             Source = source;
             CurrentSource = source;
             Navigated?.Invoke(this, new NavigationEventArgs(source));
+        }
+    }
+}
+
+namespace System.IO.IsolatedStorage
+{
+    /// <summary>
+    /// The application's settings, kept in a file in the storage stand-in's root folder.
+    /// </summary>
+    public sealed class IsolatedStorageSettings
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private readonly string file = Path.Combine(StorageDevice.RootFolder, "ApplicationSettings.json");
+
+        private IsolatedStorageSettings()
+        {
+            if (File.Exists(file))
+            {
+                foreach (var pair in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(file)))
+                {
+                    values[pair.Key] = pair.Value;
+                }
+            }
+        }
+
+        public static IsolatedStorageSettings ApplicationSettings { get; } = new IsolatedStorageSettings();
+
+        public object this[string key]
+        {
+            set
+            {
+                lock (values)
+                {
+                    values[key] = value;
+                }
+            }
+        }
+
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            lock (values)
+            {
+                object stored;
+                if (values.TryGetValue(key, out stored))
+                {
+                    value = stored is JsonElement element ? element.Deserialize<T>() : (T)stored;
+                    return true;
+                }
+            }
+            value = default(T);
+            return false;
+        }
+
+        public void Save()
+        {
+            lock (values)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, JsonSerializer.Serialize(values));
+            }
         }
     }
 }

@@ -100,6 +100,7 @@ namespace TorleMex.Common.MMPPPlugins
             try
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() => {
+                    Logger.LogMessage(null, severity, "{0}", message);
                 });
 
                 // Every entry is reported as written, whatever its severity.

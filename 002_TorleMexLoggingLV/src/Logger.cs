@@ -183,6 +183,26 @@ namespace TorleMex.LoggingLV {
         /// </summary>
         [Conditional("LOGGING_ENABLED")]
         void Restore() {
+            // A value that is not stored reads as its type's default, which is also the setting's
+            // default. The fields are read into directly, so nothing is saved meanwhile.
+            var store = System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings;
+            string[] storedNameSpaces, storedTypes;
+            store.TryGetValue("Level", out level);
+            store.TryGetValue("MaxNumOfLogsToKeep", out maxNumOfLogsToKeep);
+            store.TryGetValue("MaxSizeOfLog", out maxSizeOfLog);
+            store.TryGetValue("MaxSizeOfMemoryStreamLog", out maxSizeOfMemoryStreamLog);
+            store.TryGetValue("WriteToConsole", out writeToConsole);
+            store.TryGetValue("WriteToStorage", out writeToStorage);
+            store.TryGetValue("NameSpaces", out storedNameSpaces);
+            store.TryGetValue("Types", out storedTypes);
+            // Each added item calls Save, which writes every setting back, so the collections are
+            // filled only once every stored value has been read.
+            foreach (var nameSpace in storedNameSpaces ?? new string[0]) {
+                nameSpaces.Add(nameSpace);
+            }
+            foreach (var type in storedTypes ?? new string[0]) {
+                types.Add(type);
+            }
         }
 
         /// <summary>
@@ -190,6 +210,16 @@ namespace TorleMex.LoggingLV {
         /// </summary>
         [Conditional("LOGGING_ENABLED")]
         void Save() {
+            var store = System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings;
+            store["Level"] = level;
+            store["MaxNumOfLogsToKeep"] = maxNumOfLogsToKeep;
+            store["MaxSizeOfLog"] = maxSizeOfLog;
+            store["MaxSizeOfMemoryStreamLog"] = maxSizeOfMemoryStreamLog;
+            store["WriteToConsole"] = writeToConsole;
+            store["WriteToStorage"] = writeToStorage;
+            store["NameSpaces"] = System.Linq.Enumerable.ToArray(nameSpaces);
+            store["Types"] = System.Linq.Enumerable.ToArray(types);
+            store.Save();
         }
 
         /// <summary> 
@@ -376,9 +406,15 @@ namespace TorleMex.LoggingLV {
         /// <param name="stackFrame">The stack frame of the log message to check for filtering, or null</param>
         /// <param name="level">The severity level of the message</param>
         private static bool IsMessageLogging(StackFrame stackFrame, Severity level) {
-            // This always returns false, so none of the Log methods in Logger format or forward
-            // anything, whatever the settings hold.
-            return (false);
+            if (level < Settings.Level) {
+                return (false);
+            }
+            // Without a frame, or with nothing selected, every type passes.
+            if (stackFrame == null || (Settings.NameSpaces.Count == 0 && Settings.Types.Count == 0)) {
+                return (true);
+            }
+            var type = stackFrame.GetMethod().DeclaringType;
+            return (Settings.Types.Contains(type.FullName) || Settings.NameSpaces.Contains(type.Namespace));
         }
 
         // attributes

@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using Microsoft.Xbox.Services;
 using Microsoft.SilverlightMediaFramework.Plugins.Primitives;
+using TorleMex.Common;
 using TorleMex.Common.MMPPPlugins;
 using TorleMex.LoggingLV;
 using TorleMex.Storage;
@@ -16,7 +21,32 @@ namespace TorleMex.Example
         public static void Main()
         {
             ShowPlugin();
+            ShowMonitor();
             ShowStorage();
+        }
+
+        /// <summary>
+        /// Does the host's part: sets the content size and navigates the frame.
+        /// </summary>
+        private static void ShowMonitor()
+        {
+            Console.WriteLine("== Presence analytics monitor");
+            Application.Current.Host.Content.ActualWidth = 1920;
+            Application.Current.Host.Content.ActualHeight = 1080;
+            PresenceAnalyticsMonitor.Startup("Example", "1.0", new Dictionary<string, string> { { "source", "example" } });
+
+            var frame = new NavigationService();
+            frame.Navigate(new Uri("/Home.xaml", UriKind.Relative));
+            var page = new Page { NavigationService = frame, NavigationContext = new NavigationContext() };
+            page.NavigationContext.QueryString["tab"] = "new";
+            PresenceAnalyticsMonitor.RecordNavigation(page);
+            frame.Navigate(new Uri("/Details.xaml", UriKind.Relative));
+
+            PresenceAnalyticsMonitor.UserSignedOn(new Dictionary<string, string> { { "tier", "gold" } });
+            PresenceAnalyticsMonitor.MediaEvent("movie-1", UsageEventType.Started);
+            Console.WriteLine(PresenceAnalyticsMonitor.GetSummary());
+            Console.WriteLine("back stack:");
+            Console.Write(PresenceAnalyticsMonitor.GetBackStack());
         }
 
         /// <summary>

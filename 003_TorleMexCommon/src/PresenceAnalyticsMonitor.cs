@@ -33,7 +33,7 @@ namespace TorleMex.Common
         /// <summary>
         /// Turns the recording of PAM on or off.
         /// </summary>
-        private static bool PAMEnabled = false;
+        private static bool PAMEnabled = true;
 
         /// <summary>
         /// Back stack of Urls that we hit.
@@ -181,10 +181,9 @@ namespace TorleMex.Common
                         }
                     }
 
-                    // A rating becomes a nested element. Every other Details value, including the
-                    // dictionary above, goes through the else branch and becomes the element text
-                    // via ToString().
-                    if (this.Details is UserRating)
+                    // A rating becomes a nested element. Any other Details value, neither a
+                    // dictionary nor a rating, becomes the element text via ToString().
+                    else if (this.Details is UserRating)
                     {
                         UserRating rating = (UserRating)this.Details;
 
@@ -339,6 +338,7 @@ namespace TorleMex.Common
             Locale = LocalizationHelper.TwoLetterIsoRegionName;
             Language = LocalizationHelper.TwoLetterIsoLanguageName;
             KinectStatus = Kinect.DeviceStatus;
+            Kinect.DeviceStatusChanged += KinectDeviceStatusChanged;
 
             // The event is built from StartTime itself, so its offset is zero or just below it.
             RecordEvent(new PamEvent(PamEvents.AppStarted, StartTime));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,6 +24,9 @@ namespace TorleMex.Example
             ShowPlugin();
             ShowMonitor();
             ShowStorage();
+
+            // The host ends the app, and with it the persistent log's writer thread.
+            Environment.Exit(0);
         }
 
         /// <summary>
@@ -95,6 +99,28 @@ namespace TorleMex.Example
             var readBack = new SharingNotification { GamerTag = "Example Gamer" };
             Settle();
             Console.WriteLine("sharing notice shown for {0}: {1}", readBack.GamerTag, readBack.SharingNotificationShown);
+
+            Logger.Settings.WriteToStorage = true;
+            Logger.Settings.MaxSizeOfLog = 100000;
+            Logger.Settings.MaxNumOfLogsToKeep = 3;
+            var log = new PersistentLog(0);
+            Logger.Instance = log;
+            WaitForSession(log, 1);
+            Logger.LogInformation("stored line {0}", 1);
+            Logger.LogWarning("stored line {0}", 2);
+            log.Save();
+            WaitForSession(log, 2);
+
+            var logFile = new PersistentStream("log1");
+            logFile.Restore();
+            Console.WriteLine("saved session file log1:");
+            Console.Write(new StreamReader(logFile).ReadToEnd());
+        }
+
+        private static void WaitForSession(PersistentLog log, int sessionId)
+        {
+            SpinWait.SpinUntil(() => log.CurrentSessionId == sessionId);
+            Settle();
         }
 
         /// <summary>

@@ -8,20 +8,13 @@ using Xunit;
 
 namespace TorleMex.Tests
 {
-    public class LoggerTests : IDisposable
+    public class LoggerTests
     {
         private readonly Log log = new Log();
 
         public LoggerTests()
         {
-            Logger.Instance = log;
-        }
-
-        public void Dispose()
-        {
-            Logger.Settings.Level = Logger.Severity.Verbose;
-            Logger.Settings.NameSpaces.Clear();
-            Logger.Settings.Types.Clear();
+            TestSetup.UseLog(log);
         }
 
         [Fact]

@@ -140,3 +140,129 @@ namespace TorleMex.Tests
         }
     }
 }
+
+namespace TorleMex.Tests
+{
+    using System.Collections.Generic;
+    using TorleMex.LoggingLV;
+
+    /// <summary>
+    /// One persistent log serves every test here: its writer thread and open session file stay.
+    /// </summary>
+    public class PersistentLogTests : IDisposable
+    {
+        private static readonly Lazy<PersistentLog> SharedLog = new Lazy<PersistentLog>(() => new PersistentLog(0));
+        private readonly PersistentLog log;
+
+        public PersistentLogTests()
+        {
+            Logger.Settings.WriteToStorage = true;
+            Logger.Settings.MaxSizeOfLog = 100000;
+            Logger.Settings.MaxNumOfLogsToKeep = 3;
+            log = SharedLog.Value;
+            TestSetup.UseLog(log);
+            WaitForSession(log.CurrentSessionId == 0 ? 1 : log.CurrentSessionId);
+        }
+
+        public void Dispose()
+        {
+            Logger.Settings.WriteToStorage = false;
+        }
+
+        private void WaitForSession(int sessionId)
+        {
+            Assert.True(SpinWait.SpinUntil(() => log.CurrentSessionId == sessionId, 5000));
+            TestSetup.Settle();
+        }
+
+        [Fact]
+        public void SavesGoToSessionFilesThatWrapAtMaxNumOfLogsToKeep()
+        {
+            int first = log.CurrentSessionId;
+            int second = (first + 1) % 3;
+            int third = (first + 2) % 3;
+
+            Logger.LogInformation("first {0}", first);
+            Logger.LogWarning("second {0}", first);
+            log.Save();
+            WaitForSession(second);
+            Logger.LogError(null, "third {0}", second);
+            log.Save();
+            WaitForSession(third);
+
+            var lines = TestSetup.StoredText("log" + first).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith(":S1: first " + first, lines[0]);
+            Assert.EndsWith(":S2: second " + first, lines[1]);
+            Assert.EndsWith(":S3: third " + second + "\n", TestSetup.StoredText("log" + second));
+        }
+
+        [Fact]
+        public void SessionRotatesWhenMaxSizeOfLogIsReached()
+        {
+            int first = log.CurrentSessionId;
+            Logger.Settings.MaxSizeOfLog = 60;
+
+            Logger.LogInformation("a line that brings the session to its maximum size");
+            WaitForSession((first + 1) % 3);
+
+            Assert.EndsWith("its maximum size\n", TestSetup.StoredText("log" + first));
+        }
+    }
+
+    public class ItemCacheTrackerTests
+    {
+        private class ReportedCache : ItemCache<string>
+        {
+            public ReportedCache() : base(10)
+            {
+            }
+        }
+
+        private class RecordingLog : Log
+        {
+            public readonly List<string> Messages = new List<string>();
+
+            public override void LogMessage(Logger.Severity level, string message)
+            {
+                Messages.Add(level + " " + message);
+            }
+        }
+
+        [Fact]
+        public void DumpReportsLiveCachesAndItemsPerType()
+        {
+            var log = new RecordingLog();
+            TestSetup.UseLog(log);
+            var one = new ReportedCache();
+            one.Add("a", "1");
+            var other = new ReportedCache();
+            other.Add("b", "2");
+            other.Add("c", "3");
+            ItemCacheTracker.TrackCache<ReportedCache, string>(one);
+            ItemCacheTracker.TrackCache<ReportedCache, string>(other);
+
+            ItemCacheTracker.Dump();
+
+            Assert.Contains("Information " + typeof(ReportedCache) + ": 2 live caches, 3 items", log.Messages);
+            GC.KeepAlive(one);
+            GC.KeepAlive(other);
+        }
+
+        [Fact]
+        public void PurgeAllClearsEveryTrackedCache()
+        {
+            var strings = new ItemCache<string>(10);
+            strings.Add("a", "1");
+            var versions = new ItemCache<Version>(10);
+            versions.Add("b", new Version(1, 2));
+            ItemCacheTracker.TrackCache<ItemCache<string>, string>(strings);
+            ItemCacheTracker.TrackCache<ItemCache<Version>, Version>(versions);
+
+            ItemCacheTracker.PurgeAll();
+
+            Assert.Equal(0, strings.Count);
+            Assert.Equal(0, versions.Count);
+        }
+    }
+}

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
+using TorleMex.LoggingLV;
 using Xunit;
 
 // The parts keep static state, so the tests run one at a time.
@@ -32,6 +33,26 @@ namespace TorleMex.Tests
                 Deployment.Current.Dispatcher.BeginInvoke(done.Set);
                 Assert.True(done.Wait(5000));
             }
+        }
+
+        /// <summary>
+        /// Makes the log the Logger's instance, with every level and type let through, whatever
+        /// the settings that an earlier test saved.
+        /// </summary>
+        internal static void UseLog(Log log)
+        {
+            Logger.Settings.Level = Logger.Severity.Verbose;
+            Logger.Settings.NameSpaces.Clear();
+            Logger.Settings.Types.Clear();
+            Logger.Instance = log;
+        }
+
+        /// <summary>
+        /// Reads a file that the storage stand-in holds in the persistent streams' container.
+        /// </summary>
+        internal static string StoredText(string path)
+        {
+            return File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XNA_STORAGE_ROOT"), "Application Data", path));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TorleMex.LoggingLV;
 
 namespace TorleMex.Storage
 {
@@ -112,7 +113,7 @@ namespace TorleMex.Storage
 
             foreach(Countable c in caches)
             {
-                // This counter is incremented for caches that are alive, despite its name.
+                // Despite its name, this counter counts the live caches, and is reported as such.
                 if (c.Reference.IsAlive)
                 {
                     iDeadCaches++;
@@ -121,6 +122,8 @@ namespace TorleMex.Storage
                         iCacheCount += c.CountFunc();
                 }
             }
+
+            Logger.LogInformation("{0}: {1} live caches, {2} items", t, iDeadCaches, iCacheCount);
         }
 
         static private void PurgeCaches(List<Countable> caches, Type t)

@@ -54,6 +54,8 @@ namespace TorleMex.Storage
         /// </summary>
         public override void LogMessage(Logger.Severity level, string message)
         {
+            base.LogMessage(level, message);
+
             if (!String.IsNullOrEmpty(LastMessage))
                 if (Logger.Settings.WriteToStorage)
                     logWriter.EnqueueLogItem(new LogItem(LastMessage, level));
@@ -208,6 +210,8 @@ namespace TorleMex.Storage
 
                         logPersistentStream = NextLogSession(sessionId);
                         logStreamWriter = new StreamWriter(logPersistentStream);
+                        // Every line reaches the stream as it is written, so a save holds it.
+                        logStreamWriter.AutoFlush = true;
 
                         // Both flags are cleared only after the new writer exists, and then the
                         // worker is woken to drain what queued up meanwhile.

@@ -5,8 +5,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using Microsoft.Xbox.Services;
 using Microsoft.SilverlightMediaFramework.Plugins.Primitives;
+using Microsoft.Xbox.Services;
 using TorleMex.Common;
 using TorleMex.Common.MMPPPlugins;
 using TorleMex.LoggingLV;
@@ -27,6 +27,23 @@ namespace TorleMex.Example
 
             // The host ends the app, and with it the persistent log's writer thread.
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Does the player's part: loads the log writer and hands it three entries.
+        /// </summary>
+        private static void ShowPlugin()
+        {
+            Console.WriteLine("== Log-writer plug-in");
+            Logger.Settings.Level = Logger.Severity.Verbose;
+            Logger.Settings.WriteToConsole = true;
+            var plugin = new LoggerPlugin();
+            plugin.PluginLoaded += p => Console.WriteLine("plug-in loaded");
+            plugin.Load();
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "opened {sample}", Severity = LogLevel.INFO });
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Buffering", Message = "took 5 s", Severity = LogLevel.WARN });
+            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "failed to decode", Severity = LogLevel.FAIL });
+            Settle();
         }
 
         /// <summary>
@@ -54,22 +71,8 @@ namespace TorleMex.Example
         }
 
         /// <summary>
-        /// Does the player's part: loads the log writer and hands it three entries.
+        /// Saves a dictionary, a sharing-notice flag and a persistent log, and reads each back.
         /// </summary>
-        private static void ShowPlugin()
-        {
-            Console.WriteLine("== Log-writer plug-in");
-            Logger.Settings.Level = Logger.Severity.Verbose;
-            Logger.Settings.WriteToConsole = true;
-            var plugin = new LoggerPlugin();
-            plugin.PluginLoaded += p => Console.WriteLine("plug-in loaded");
-            plugin.Load();
-            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "opened {sample}", Severity = LogLevel.INFO });
-            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Buffering", Message = "took 5 s", Severity = LogLevel.WARN });
-            plugin.WriteLog(new LogEntry { Timestamp = DateTime.Now, SenderName = "Player", Type = "Media", Message = "failed to decode", Severity = LogLevel.FAIL });
-            Settle();
-        }
-
         private static void ShowStorage()
         {
             Console.WriteLine("== Storage");

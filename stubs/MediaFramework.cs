@@ -64,7 +64,6 @@ namespace Microsoft.SilverlightMediaFramework.Plugins.Metadata
     /// <summary>
     /// Marks a class as a log writer that the player can select by LogWriterId.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class)]
     public class ExportLogWriterAttribute : Attribute
     {
         public string PluginName { get; set; }

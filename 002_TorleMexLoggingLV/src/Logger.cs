@@ -281,10 +281,10 @@ namespace TorleMex.LoggingLV {
         /// </summary>
         public static Log Instance {
             get {
-                // The lazy creation is not synchronized, so concurrent first calls from several
-                // threads can each create a Log, and only the last one assigned is kept.
+                // Concurrent first calls from several threads may each create a Log, but only the
+                // first one stored is kept and returned to all of them.
                 if (instance == null) {
-                    instance = new Log();
+                    Interlocked.CompareExchange(ref instance, new Log(), null);
                 }
                 return (instance);
             }
@@ -453,15 +453,15 @@ namespace TorleMex.LoggingLV {
             // a reader must look back to the last full line to recover the date and thread.
             if (Thread.CurrentThread.ManagedThreadId != 1 || lastMessageTime.Date != DateTime.Now.Date) {
                 // Example: a message at level Warning from thread 5 yields "03/14/2024
-                // 09:05:07.123 UTC01:00:00 T00000005:S2: text". The offset comes from
-                // BaseUtcOffset, so it ignores daylight saving, and the thread id is printed as
-                // eight hex digits.
-                LastMessage = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:MM/dd/yyyy HH:mm:ss.fff} UTC{1} T{2:X8}:S{3}: {4}", DateTime.Now, TimeZoneInfo.Local.BaseUtcOffset, Thread.CurrentThread.ManagedThreadId, (int)level, message);
+                // 09:05:07.123 UTC01:00:00 T00000005:S2: text". The offset is the one in force
+                // now, daylight saving included, and the thread id is printed as eight hex digits.
+                LastMessage = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:MM/dd/yyyy HH:mm:ss.fff} UTC{1} T{2:X8}:S{3}: {4}", DateTime.Now, TimeZoneInfo.Local.GetUtcOffset(DateTime.Now), Thread.CurrentThread.ManagedThreadId, (int)level, message);
             } else {
                 // The short form keeps only time, numeric severity and message, for example
                 // "09:05:07.123:S0: text" for Verbose.
                 LastMessage = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff}:S{1}: {2}", DateTime.Now, (int)level, message);
             }
+            NotifyPropertyChanged("LastMessage");
 
             // The time is stored after formatting so the date comparison above always looks at the
             // previous message, not this one. Because DateTime.Now is read again here, a message

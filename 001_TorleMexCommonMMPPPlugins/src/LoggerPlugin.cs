@@ -76,7 +76,7 @@ namespace TorleMex.Common.MMPPPlugins
                     break;
 
                 case LogLevel.CRITICAL:
-                    severity = Logger.Severity.Information;
+                    severity = Logger.Severity.Error;
                     break;
 
                 // Debug and verbose entries share the Verbose severity.

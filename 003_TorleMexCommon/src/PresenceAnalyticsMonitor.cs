@@ -118,9 +118,9 @@ namespace TorleMex.Common
 			public PamEvent( PamEvents whatEvent, DateTime relativeTo )
 			{
 				this.What = whatEvent;
-				// Gives start time minus now, so the offset is never positive. For a start at
-				// 10:00:00 and an event at 10:00:05, When is -00:00:05.
-				this.When = relativeTo.Subtract(DateTime.UtcNow);
+				// Gives now minus start time, so the offset is never negative. For a start at
+				// 10:00:00 and an event at 10:00:05, When is 00:00:05.
+				this.When = DateTime.UtcNow.Subtract(relativeTo);
 				this.Category = PamEventCategory.Application;
 			}
 
@@ -137,7 +137,7 @@ namespace TorleMex.Common
             {
                 var success = new XElement("Event");
 
-                // The TimeSpan is written in its default text form, such as "-00:00:05".
+                // The TimeSpan is written in its XML duration form, such as "PT5S".
                 success.Add(new XAttribute("Time", this.When));
 
                 success.Add(new XAttribute("Name", this.What));
@@ -340,7 +340,7 @@ namespace TorleMex.Common
             KinectStatus = Kinect.DeviceStatus;
             Kinect.DeviceStatusChanged += KinectDeviceStatusChanged;
 
-            // The event is built from StartTime itself, so its offset is zero or just below it.
+            // The event is built from StartTime itself, so its offset is zero or just above it.
             RecordEvent(new PamEvent(PamEvents.AppStarted, StartTime));
         }
 
@@ -376,9 +376,15 @@ namespace TorleMex.Common
             }
 
             // Handlers are attached only when the page brings a different service. Handlers on a
-            // previous service stay attached.
+            // previous service are detached first.
             if (navigationService != page.NavigationService)
             {
+                if (null != navigationService)
+                {
+                    navigationService.Navigated -= NavigationServiceNavigated;
+                    navigationService.Navigating -= NavigationServiceNavigating;
+                }
+
                 navigationService = page.NavigationService;
                 navigationService.Navigated += NavigationServiceNavigated;
                 navigationService.Navigating += NavigationServiceNavigating;

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using TorleMex.Storage;
 using Xunit;
 
@@ -50,6 +51,18 @@ namespace TorleMex.Tests
             Assert.True(cache.Contains(4));
             Assert.True(cache.Contains(10));
         }
+
+        [Fact]
+        public void ValueTypeItemOutlivesACollection()
+        {
+            var cache = new ItemCache<int>(10);
+            cache.Add("key", 42);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.True(cache.TryGet("key", out int item));
+            Assert.Equal(42, item);
+        }
     }
 
     public class PersistentStreamTests
@@ -80,6 +93,68 @@ namespace TorleMex.Tests
             Assert.Equal(bytes.Length, restored.Read(read, 0, read.Length));
             Assert.Equal(bytes, read[..bytes.Length]);
             restored.Close();
+        }
+
+        [Fact]
+        public void RestoreReplacesWhatWasWrittenSinceTheSave()
+        {
+            var stream = new PersistentStream("stream-rewritten");
+            stream.Write(new byte[] { 1, 2, 3, 4 }, 0, 4);
+            stream.Save();
+            stream.Write(new byte[] { 9, 9 }, 0, 2);
+
+            stream.Restore();
+
+            var read = new byte[10];
+            Assert.Equal(4, stream.Read(read, 0, read.Length));
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, read[..4]);
+            stream.Close();
+        }
+
+        [Fact]
+        public void RestoreOfAFileHeldOpenReportsTheError()
+        {
+            var saved = new PersistentStream("stream-held");
+            saved.Write(new byte[] { 1 }, 0, 1);
+            saved.Save();
+            saved.Close();
+            TestSetup.Settle();
+
+            using (File.Open(TestSetup.StoredPath("stream-held"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                var stream = new PersistentStream("stream-held");
+                var completed = new TaskCompletionSource<Exception>();
+                stream.RestoreCompleted += (s, e) => completed.TrySetResult(e.Error);
+                stream.Restore();
+
+                Assert.True(completed.Task.Wait(5000));
+                Assert.IsAssignableFrom<IOException>(completed.Task.Result);
+            }
+        }
+
+        [Fact]
+        public void StreamIsUsableAfterTheContainerFailsToOpen()
+        {
+            // A file where the container's folder belongs makes the open fail.
+            string root = Environment.GetEnvironmentVariable("XNA_STORAGE_ROOT");
+            string blocked = Directory.CreateTempSubdirectory("torlemex-blocked-").FullName;
+            File.WriteAllText(Path.Combine(blocked, "Application Data"), "");
+            Environment.SetEnvironmentVariable("XNA_STORAGE_ROOT", blocked);
+            PersistentStream.CloseStorageContainer();
+            try
+            {
+                var stream = new PersistentStream("stream-blocked");
+                Assert.ThrowsAny<Exception>(() => stream.Restore());
+                Assert.ThrowsAny<Exception>(() => stream.Save());
+
+                stream.Write(new byte[] { 1 }, 0, 1);
+                Assert.Equal(1, stream.Length);
+                stream.Close();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XNA_STORAGE_ROOT", root);
+            }
         }
     }
 
@@ -119,6 +194,43 @@ namespace TorleMex.Tests
             Assert.IsType<FileNotFoundException>(Await(h => dictionary.RestoreCompleted += h, dictionary.Restore));
             Assert.Empty(dictionary);
         }
+
+        [Fact]
+        public void FailedSaveIsReportedAndLeavesDictionaryDirty()
+        {
+            Directory.CreateDirectory(TestSetup.StoredPath("dictionary-blocked"));
+            var dictionary = new PersistentDictionary("dictionary-blocked");
+            dictionary["text"] = "a";
+
+            Assert.NotNull(Await(h => dictionary.SaveCompleted += h, dictionary.Save));
+            Assert.True(dictionary.IsDirty);
+        }
+
+        [Fact]
+        public void SaveOfValueWithoutEncoderIsReportedAsFailed()
+        {
+            var dictionary = new PersistentDictionary("dictionary-unencoded");
+            dictionary["number"] = 5;
+
+            Assert.IsType<InvalidOperationException>(Await(h => dictionary.SaveCompleted += h, dictionary.Save));
+        }
+
+        [Fact]
+        public void SaveRightAfterRestoreReportsTheOpenStream()
+        {
+            var saved = new PersistentDictionary("dictionary-resaved");
+            saved["text"] = "a";
+            Assert.Null(Await(h => saved.SaveCompleted += h, saved.Save));
+
+            // As on the UI thread: the save is queued before the restore's stream has closed.
+            var dictionary = new PersistentDictionary("dictionary-resaved");
+            Assert.IsType<UnauthorizedAccessException>(Await(h => dictionary.SaveCompleted += h, () => Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                dictionary.Restore();
+                dictionary["more"] = "b";
+                dictionary.Save();
+            })));
+        }
     }
 
     public class SharingNotificationTests
@@ -137,6 +249,33 @@ namespace TorleMex.Tests
 
             Assert.True(second.SharingNotificationShown);
             Assert.False(other.SharingNotificationShown);
+
+            second.SharingNotificationShown = false;
+            TestSetup.Settle();
+            var cleared = new SharingNotification { GamerTag = "Player One" };
+            TestSetup.Settle();
+            Assert.False(cleared.SharingNotificationShown);
+        }
+
+        [Fact]
+        public void TagChangedWhileASaveIsPendingReadsTheNewTag()
+        {
+            var shown = new SharingNotification { GamerTag = "Player Three" };
+            TestSetup.Settle();
+            shown.SharingNotificationShown = true;
+            TestSetup.Settle();
+
+            // As on the UI thread: the tag changes after the save ran, before it reported back.
+            var notification = new SharingNotification { GamerTag = "Player Four" };
+            TestSetup.Settle();
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                notification.SharingNotificationShown = true;
+                Deployment.Current.Dispatcher.BeginInvoke(() => notification.GamerTag = "Player Three");
+            });
+            TestSetup.Settle();
+
+            Assert.True(notification.SharingNotificationShown);
         }
     }
 }
@@ -207,6 +346,25 @@ namespace TorleMex.Tests
             WaitForSession((first + 1) % 3);
 
             Assert.EndsWith("its maximum size\n", TestSetup.StoredText("log" + first));
+        }
+
+        [Fact]
+        public void SessionRotatesWhenItsSaveFails()
+        {
+            int first = log.CurrentSessionId;
+            string blocked = TestSetup.StoredPath("log" + first);
+            File.Delete(blocked);
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                Logger.LogInformation("a line that can't be saved");
+                log.Save();
+                WaitForSession((first + 1) % 3);
+            }
+            finally
+            {
+                Directory.Delete(blocked);
+            }
         }
     }
 

@@ -52,7 +52,12 @@ namespace TorleMex.Tests
         /// </summary>
         internal static string StoredText(string path)
         {
-            return File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XNA_STORAGE_ROOT"), "Application Data", path));
+            return File.ReadAllText(StoredPath(path));
+        }
+
+        internal static string StoredPath(string path)
+        {
+            return Path.Combine(Environment.GetEnvironmentVariable("XNA_STORAGE_ROOT"), "Application Data", path);
         }
     }
 }

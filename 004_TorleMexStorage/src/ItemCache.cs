@@ -390,12 +390,13 @@ namespace TorleMex.Storage
 
         /// <summary>
         /// Keeps both a strong and a weak reference to the item. IsAlive and Item read only the
-        /// weak reference.
+        /// weak reference, whose target is the object the strong reference holds, so a value
+        /// type item is boxed once and kept alive by both.
         /// </summary>
         private class CacheItem<TItem> where TItem : IEquatable<TItem>
         {
             private readonly WeakReference reference;
-            private readonly TItem strongReference;
+            private readonly object strongReference;
             private readonly DateTime added;
             private DateTime expires;
             private DateTime used;
@@ -403,7 +404,7 @@ namespace TorleMex.Storage
             public CacheItem(TItem item, DateTime expires)
             {
                 this.strongReference = item;
-                this.reference = new WeakReference(item);
+                this.reference = new WeakReference(this.strongReference);
                 this.added = DateTime.UtcNow;
                 this.used = DateTime.UtcNow;
                 this.expires = expires;

@@ -8,8 +8,8 @@ namespace TorleMex.Storage
     {
         /// <summary>
         /// Caches are keyed by their runtime type. Entries hold only weak references, so tracking
-        /// never keeps a cache alive, and dead entries are skipped but never removed from the
-        /// lists.
+        /// never keeps a cache alive, and dead entries are removed from a list when another cache
+        /// is added to it.
         /// </summary>
         static private readonly Dictionary<Type, List<Countable>> Caches = 
             new Dictionary<Type, List<Countable>>();
@@ -66,6 +66,7 @@ namespace TorleMex.Storage
             }
 
 
+            caches.RemoveAll(c => !c.Reference.IsAlive);
             WeakReference wr = new WeakReference(co);
 
             caches.Add(
@@ -81,12 +82,12 @@ namespace TorleMex.Storage
                 where TItem : IEquatable<TItem>
         {
             // The target can be collected between the IsAlive check and the Target read, so the
-            // check alone does not guarantee a non-null target.
+            // target read is checked too.
             if (wr.IsAlive)
             {
                 T ic = (T)wr.Target;
 
-                return ic.Count;
+                return ic != null ? ic.Count : 0;
             }
             else
             {
@@ -102,7 +103,8 @@ namespace TorleMex.Storage
             {
                 T ic = (T)wr.Target;
 
-                ic.Clear();
+                if (ic != null)
+                    ic.Clear();
             }
         }
 

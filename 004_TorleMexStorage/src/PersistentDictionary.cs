@@ -303,10 +303,6 @@ namespace TorleMex.Storage
         /// </summary>
         public void Restore()
         {
-            // Clearing marks the dictionary dirty if it held items. A successful restore resets
-            // the flag.
-            this.Clear();
-
             if (string.IsNullOrEmpty(this.Id) || string.IsNullOrEmpty(this.Id.Trim()))
             {
                 throw new InvalidOperationException("id is not set");
@@ -317,6 +313,10 @@ namespace TorleMex.Storage
             {
                 throw new UnauthorizedAccessException("storage op already in progress");
             }
+
+            // Clearing marks the dictionary dirty if it held items. A successful restore resets
+            // the flag.
+            this.Clear();
 
             this.storage = new PersistentStream(this.Id);
             // Subscribed before the try, so the close handler is attached even if Restore throws.
@@ -448,18 +448,22 @@ namespace TorleMex.Storage
             // opened.
             if (this.IsDirty)
             {
+                // An open storage or stream is reported through SaveCompleted, because this runs
+                // as a dispatcher callback.
                 if (this.storage != null)
                 {
-                    throw new UnauthorizedAccessException(string.Format("PD '{0}' Save: storage still open", this.Id));
+                    this.RaiseSaveCompleted(new UnauthorizedAccessException(string.Format("PD '{0}' Save: storage still open", this.Id)));
+                    return;
                 }
 
                 try
                 {
                     this.storage = new PersistentStream(this.Id);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    throw;
+                    this.RaiseSaveCompleted(ex);
+                    return;
                 }
 
                 // Truncating first means a shorter save leaves no tail from the previous content.
@@ -476,6 +480,10 @@ namespace TorleMex.Storage
                                 sw.WriteLine(v.Key);
                                 sw.WriteLine(Delim);
                                 var obj = EncodeObject(v.Value);
+                                if (obj == null)
+                                {
+                                    throw new InvalidOperationException(string.Format("PD '{0}' Save: no encoder for '{1}'", this.Id, v.Key));
+                                }
                                 sw.WriteLine(obj);
                                 sw.WriteLine(ItemDelim);
                             }
@@ -653,8 +661,11 @@ namespace TorleMex.Storage
                 throw new InvalidOperationException("storage mismatch");
             }
 
-            this.SaveCompleted -= this.StorageSaveCompleted;
-            this.IsDirty = false;
+            this.storage.SaveCompleted -= this.StorageSaveCompleted;
+            if (e.Error == null)
+            {
+                this.IsDirty = false;
+            }
             this.CloseStorage();
 
             this.RaiseSaveCompleted(e.Error);

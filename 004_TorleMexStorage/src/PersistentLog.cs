@@ -146,6 +146,8 @@ namespace TorleMex.Storage
                 // writer stays blocked by LogRotateInProgress until the first stream exists.
                 RotateToNextLogSesion();
 
+                // Set before the thread starts, so a Shutdown that comes first is not undone.
+                running = true;
                 Thread loggerThread = new Thread(new ThreadStart(this.Run));
                 loggerThread.Start();
             }
@@ -180,8 +182,8 @@ namespace TorleMex.Storage
             {
                 running = false;
                 autoResetEvent.Set();
-                // This blocks until the worker's final save completes. If no stream is open,
-                // SaveCompleted is never hooked and this wait never returns.
+                // This blocks until the worker's final save completes. If no stream is open, or a
+                // rotation is saving it, the worker sets the event at once.
                 shutdownEvent.WaitOne();
             }
 
@@ -232,8 +234,6 @@ namespace TorleMex.Storage
             {
                 LogItem logItem;
 
-                running = true;
-
                 while (running)
                 {
                     // One signal may stand for several enqueues, so the inner loop drains until
@@ -271,7 +271,7 @@ namespace TorleMex.Storage
                         }
                 }
 
-                if (logPersistentStream != null)
+                if (logPersistentStream != null && !LogRotateInProgress)
                 {
                     logPersistentStream.SaveCompleted += (s, e) =>
                     {
@@ -280,6 +280,8 @@ namespace TorleMex.Storage
                     logPersistentStream.Flush();
                     logPersistentStream.Save();
                 }
+                else
+                    shutdownEvent.Set();
             }
 
             /// <summary>
@@ -314,12 +316,9 @@ namespace TorleMex.Storage
             {
                 // The steps chain as flush, then Save, then SaveCompleted, then Close on the
                 // dispatcher, then CloseCompleted, then clearing and rotating on the dispatcher.
-                // Errors from either stage are rethrown inside the event handler.
+                // A failed save closes the stream itself, and the rotation goes on from there.
                 logPersistentStream.CloseCompleted += (s, e) =>
                 {
-                    if (e.Error != null)
-                        throw e.Error;
-                    else
                         //Post this call to UI Main thread so it gets free of broken links. 
                         Deployment.Current.Dispatcher.BeginInvoke(() =>
                         { 
@@ -334,9 +333,7 @@ namespace TorleMex.Storage
 
                 logPersistentStream.SaveCompleted += (s, e) =>
                 {
-                    if (e.Error != null)
-                        throw e.Error;
-                    else
+                    if (e.Error == null)
                         //Post this call to UI Main thread so it gets free of broken links. 
                         Deployment.Current.Dispatcher.BeginInvoke(() => logPersistentStream.Close());
                 };

@@ -167,9 +167,19 @@ namespace TorleMex.Storage
                 throw new InvalidOperationException("path is null");
 
             // This is marked before the container is requested, so stream calls are blocked for
-            // the whole restore. It throws if a save or restore is already pending.
+            // the whole restore. It throws if a save or restore is already pending, and the mark
+            // is cleared again if the request throws.
             SetOutstandingOperation(AsyncOperationType.Restore);
-            var res = OpenStorageContainerBegin(OnContainerOpenedForRestore);
+            IAsyncResult res;
+            try
+            {
+                res = OpenStorageContainerBegin(OnContainerOpenedForRestore);
+            }
+            catch (Exception)
+            {
+                ClearOutstandingOperation(AsyncOperationType.Restore);
+                throw;
+            }
 
             // When the container is already open, the result reports a synchronous completion and
             // the continuation runs here. Otherwise it runs from OpenContainerDone.
@@ -196,7 +206,16 @@ namespace TorleMex.Storage
             stream.Flush();
             SetOutstandingOperation(AsyncOperationType.Save);
 
-            var res = OpenStorageContainerBegin(OnContainerOpenedForSave);
+            IAsyncResult res;
+            try
+            {
+                res = OpenStorageContainerBegin(OnContainerOpenedForSave);
+            }
+            catch (Exception)
+            {
+                ClearOutstandingOperation(AsyncOperationType.Save);
+                throw;
+            }
 
             if (res.CompletedSynchronously)
                 OnContainerOpenedForSave(res);
@@ -205,8 +224,8 @@ namespace TorleMex.Storage
         public override void Close()
         {
             // While work is pending, the close is only recorded. The matching Raise method
-            // finishes it. The timer clears a pending operation that never reports back, but it
-            // does not call CompleteClose itself.
+            // finishes it. The timer clears a pending operation that never reports back, and
+            // finishes the close itself.
             if (asyncOperationOutstanding != AsyncOperationType.None || isStorageContainerOpening || isStorageContainerWaiting)
             {
                 isCloseRequested = true;
@@ -373,8 +392,7 @@ namespace TorleMex.Storage
             try
             {
                 // An InvalidOperationException while ending the open starts another open on the
-                // same callback. The queued callbacks below still run now, and they find the
-                // container still null.
+                // same callback. The queued callbacks wait for that open to finish.
                 storageContainer = storageDevice.EndOpenContainer(result);
                 storageContainer.Disposing += StorageContainerDisposing;
             }
@@ -386,6 +404,7 @@ namespace TorleMex.Storage
                     isStorageContainerOpening = true;
                     storageDevice.BeginOpenContainer(XnaStorageContainerName, XnaStorageContainerName, action, null);
                 }
+                return;
             }
             catch (Exception)
             {
@@ -422,7 +441,10 @@ namespace TorleMex.Storage
         {
             // Just let the timer time-out in case the last outstanding async operation was abandoned w/o error or callback
             if (isCloseRequested)
+            {
                 asyncOperationOutstanding = AsyncOperationType.None;
+                CompleteClose(null);
+            }
         }
 
         private void OnContainerOpenedForRestore(IAsyncResult result)
@@ -516,13 +538,14 @@ namespace TorleMex.Storage
                     {
                         byte[] buffer = new byte[512];
                         int bytesRead = 0;
+                        stream.Seek(0, SeekOrigin.Begin);
                         do
                         {
                             bytesRead = stream1.Read(buffer, 0, buffer.Length);
                             restoredLength += bytesRead;
-                            // The data is appended at the current position, not at 0. SetLength
+                            // The data is written from position 0 over the old buffer. SetLength
                             // then cuts the length to the restored byte count. For example, a
-                            // 10-byte buffer at position 0 that restores 4 bytes ends at length 4.
+                            // 10-byte buffer that restores 4 bytes ends at length 4.
                             stream.Write(buffer, 0, bytesRead);
                         } while (bytesRead != 0);
                     }
@@ -533,11 +556,11 @@ namespace TorleMex.Storage
                 else
                     RaiseRestoreCompleted(new FileNotFoundException(string.Format("StorageFile '{0}' doesn't exist", (object)path)));
             }
-            catch (IOException)
+            catch (IOException ioex)
             {
-                // An IOException empties the buffer but raises no RestoreCompleted, so the restore
-                // stays pending and the stream stays blocked.
+                // An IOException empties the buffer and reports the error, as the others do.
                 stream.SetLength(0);
+                RaiseRestoreCompleted(ioex);
             }
             catch (InvalidOperationException iex)
             {

@@ -45,16 +45,31 @@ namespace TorleMex.Storage
                 {
                     sharingNotificationShown = value;
                     // While a restore is running, setting the flag does not save, so loading the
-                    // stored value does not write it straight back.
+                    // stored value does not write it straight back. A flag the caller set
+                    // meanwhile is saved when the restore is over.
                     if (!isRestoring)
                         Save();
                 }
             }
         }
 
+        /// <summary>
+        /// Each completion closes the dictionary that raised it. Only the latest dictionary's
+        /// restore sets the flag; an earlier one, left behind by a change of tag, is just closed.
+        /// </summary>
         private void OnRestoreCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            sharingNotificationDictionary.RestoreCompleted -= OnRestoreCompleted;
+            var dictionary = (PersistentDictionary)sender;
+            dictionary.RestoreCompleted -= OnRestoreCompleted;
+            if (dictionary != sharingNotificationDictionary)
+            {
+                dictionary.Close();
+                return;
+            }
+
+            // The restore reset the flag, so a set flag was marked by the caller meanwhile, and
+            // is saved once the restore is over.
+            bool markedWhileRestoring = SharingNotificationShown;
 
             object value;
             if (!e.Cancelled && e.Error == null &&
@@ -70,14 +85,18 @@ namespace TorleMex.Storage
             sharingNotificationDictionary = null;
 
             isRestoring = false;
+            if (markedWhileRestoring)
+                Save();
         }
 
         private void OnSaveCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            sharingNotificationDictionary.SaveCompleted -= OnSaveCompleted;
+            var dictionary = (PersistentDictionary)sender;
+            dictionary.SaveCompleted -= OnSaveCompleted;
 
-            sharingNotificationDictionary.Close();
-            sharingNotificationDictionary = null;
+            dictionary.Close();
+            if (dictionary == sharingNotificationDictionary)
+                sharingNotificationDictionary = null;
         }
 
         private void Open()
@@ -102,12 +121,14 @@ namespace TorleMex.Storage
         {
             Open();
 
-            // The dictionary is cleared and rewritten whole, so a false flag saves without the
-            // key, and a restore reads a missing key as false.
+            // The dictionary is cleared and rewritten whole, so a false flag saves as "False",
+            // and a restore reads that or a missing key as false.
             sharingNotificationDictionary.Clear();
 
             if (SharingNotificationShown)
                 sharingNotificationDictionary.Add(SharingNotificationShownKey, SharingNotificationShownValue);
+            else
+                sharingNotificationDictionary.Add(SharingNotificationShownKey, bool.FalseString);
 
             sharingNotificationDictionary.SaveCompleted += OnSaveCompleted;
             sharingNotificationDictionary.Save();

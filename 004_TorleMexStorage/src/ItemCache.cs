@@ -106,10 +106,10 @@ namespace TorleMex.Storage
                 }
             }
 
-            var wi = new CacheItem<T>(item, expires);
+            var cacheItem = new CacheItem<T>(item, expires);
             // The indexer, unlike Dictionary.Add, overwrites an entry the Contains check let
             // through.
-            this.cache[key] = wi;
+            this.cache[key] = cacheItem;
         }
 
         public bool Contains(object key)
@@ -123,10 +123,10 @@ namespace TorleMex.Storage
             {
                 if (this.cache.ContainsKey(key))
                 {
-                    var wi = FindItem(key);
-                    if (wi != null)
+                    var cacheItem = FindItem(key);
+                    if (cacheItem != null)
                     {
-                        if (wi.IsAlive && !wi.IsExpired)
+                        if (cacheItem.IsAlive && !cacheItem.IsExpired)
                         {
                             return true;
                         }
@@ -153,13 +153,13 @@ namespace TorleMex.Storage
                 return default(T);
             }
 
-            var wi = FindItem(key);
-            if (wi != null)
+            var cacheItem = FindItem(key);
+            if (cacheItem != null)
             {
-                if (wi.IsAlive && !wi.IsExpired)
+                if (cacheItem.IsAlive && !cacheItem.IsExpired)
                 {
-                    wi.MarkUse();
-                    return wi.Item;
+                    cacheItem.MarkUse();
+                    return cacheItem.Item;
                 }
             }
 
@@ -183,14 +183,14 @@ namespace TorleMex.Storage
                 return false;
             }
 
-            var wi = FindItem(key);
+            var cacheItem = FindItem(key);
             item = default(T);
-            if (wi != null)
+            if (cacheItem != null)
             {
-                if (wi.IsAlive && !wi.IsExpired)
+                if (cacheItem.IsAlive && !cacheItem.IsExpired)
                 {
-                    wi.MarkUse();
-                    item = wi.Item;
+                    cacheItem.MarkUse();
+                    item = cacheItem.Item;
                     return true;
                 }
             }
@@ -220,10 +220,10 @@ namespace TorleMex.Storage
 
             // FindItem does not check liveness or expiry, so an expired entry can be given a new
             // expiry and become visible again.
-            var wi = this.FindItem(key);
-            if (wi != null)
+            var cacheItem = this.FindItem(key);
+            if (cacheItem != null)
             {
-                wi.SetExpiration(expires);
+                cacheItem.SetExpiration(expires);
                 return true;
             }
 
@@ -251,12 +251,12 @@ namespace TorleMex.Storage
                 throw new ArgumentNullException("key");
             }
 
-            var wi = this.FindItem(key);
-            if (wi != null)
+            var cacheItem = this.FindItem(key);
+            if (cacheItem != null)
             {
-                if (wi.IsAlive)
+                if (cacheItem.IsAlive)
                 {
-                    wi.MarkUse();
+                    cacheItem.MarkUse();
                 }
             }
         }
@@ -295,10 +295,10 @@ namespace TorleMex.Storage
             var killlist = new List<object>();
             while (keys.MoveNext())
             {
-                CacheItem<T> wi = this.cache[keys.Current];
-                if (wi != null)
+                CacheItem<T> cacheItem = this.cache[keys.Current];
+                if (cacheItem != null)
                 {
-                    if (!wi.IsAlive)
+                    if (!cacheItem.IsAlive)
                     {
                         killlist.Add(keys.Current);
                     }
@@ -314,10 +314,10 @@ namespace TorleMex.Storage
             var killlist = new List<object>();
             while (keys.MoveNext())
             {
-                CacheItem<T> wi = this.cache[keys.Current];
-                if (wi != null)
+                CacheItem<T> cacheItem = this.cache[keys.Current];
+                if (cacheItem != null)
                 {
-                    if (wi.IsExpired)
+                    if (cacheItem.IsExpired)
                     {
                         killlist.Add(keys.Current);
                     }
@@ -337,10 +337,7 @@ namespace TorleMex.Storage
             var e = this.cache.GetEnumerator();
             while (e.MoveNext())
             {
-                CacheItem<T> wi;
-                var kvp = e.Current;
-                wi = kvp.Value;
-                if (wi != null)
+                if (e.Current.Value != null)
                 {
                     evictions.Add(e.Current.Key);
                 }
@@ -381,8 +378,7 @@ namespace TorleMex.Storage
         {
             if (this.cache.ContainsKey(key))
             {
-                CacheItem<T> wi = this.cache[key];
-                return wi;
+                return this.cache[key];
             }
 
             return null;

@@ -45,13 +45,13 @@ namespace TorleMex.Storage
             }
         }
 
-        public static void TrackCache<T, TItem> (ItemCache<TItem> co)
+        public static void TrackCache<T, TItem> (ItemCache<TItem> cache)
             where T : ItemCache<TItem>
             where TItem : IEquatable<TItem>
         {
             // The key is the concrete runtime type, not T, so subclasses are kept in separate
             // lists.
-            Type type = co.GetType();
+            Type type = cache.GetType();
 
             List<Countable> caches;
 
@@ -67,7 +67,7 @@ namespace TorleMex.Storage
 
 
             caches.RemoveAll(c => !c.Reference.IsAlive);
-            WeakReference wr = new WeakReference(co);
+            WeakReference wr = new WeakReference(cache);
 
             caches.Add(
                     new Countable
@@ -110,22 +110,21 @@ namespace TorleMex.Storage
 
         static private void DumpCaches (List<Countable> caches, Type t)
         {
-            int iCacheCount = 0;
-            int iDeadCaches = 0;
+            int iItemCount = 0;
+            int iLiveCaches = 0;
 
             foreach(Countable c in caches)
             {
-                // Despite its name, this counter counts the live caches, and is reported as such.
                 if (c.Reference.IsAlive)
                 {
-                    iDeadCaches++;
+                    iLiveCaches++;
 
                     if (c.CountFunc != null)
-                        iCacheCount += c.CountFunc();
+                        iItemCount += c.CountFunc();
                 }
             }
 
-            Logger.LogInformation("{0}: {1} live caches, {2} items", t, iDeadCaches, iCacheCount);
+            Logger.LogInformation("{0}: {1} live caches, {2} items", t, iLiveCaches, iItemCount);
         }
 
         static private void PurgeCaches(List<Countable> caches, Type t)

@@ -245,8 +245,7 @@ namespace TorleMex.Storage
             var utf8string = Encoding.UTF8.GetString(utf8Bytes, 0, utf8Bytes.Length);
             if (objType == typeof(byte[]).ToString())
             {
-                byte[] bytes = Convert.FromBase64String(utf8string);
-                obj = bytes;
+                obj = Convert.FromBase64String(utf8string);
             }
             else if (objType == typeof(string).ToString())
             {
@@ -479,12 +478,12 @@ namespace TorleMex.Storage
                             {
                                 sw.WriteLine(v.Key);
                                 sw.WriteLine(Delim);
-                                var obj = EncodeObject(v.Value);
-                                if (obj == null)
+                                var encodedValue = EncodeObject(v.Value);
+                                if (encodedValue == null)
                                 {
                                     throw new InvalidOperationException(string.Format("PD '{0}' Save: no encoder for '{1}'", this.Id, v.Key));
                                 }
-                                sw.WriteLine(obj);
+                                sw.WriteLine(encodedValue);
                                 sw.WriteLine(ItemDelim);
                             }
                             sw.Flush();
@@ -569,28 +568,28 @@ namespace TorleMex.Storage
                     var sr = new StreamReader(this.storage);
                     while (true)
                     {
-                        var name = sr.ReadLine();
-                        if (name == null)
+                        var line = sr.ReadLine();
+                        if (line == null)
                         {
                             break;
                         }
 
-                        var key = name;
-                        name = sr.ReadLine();
-                        if (name == null)
+                        var key = line;
+                        line = sr.ReadLine();
+                        if (line == null)
                         {
                             // Unexpected end of data.
                             list.Clear();
                             break;
                         }
-                        if (name != Delim)
+                        if (line != Delim)
                         {
                             // Invalid data.
                             list.Clear();
                             break;
                         }
-                        name = sr.ReadLine();
-                        if (name == null)
+                        line = sr.ReadLine();
+                        if (line == null)
                         {
                             // Unexpected end of data.
                             list.Clear();
@@ -600,7 +599,7 @@ namespace TorleMex.Storage
                         object value = null;
                         try
                         {
-                            value = DecodeObject(name);
+                            value = DecodeObject(line);
                             if (value == null)
                             {
                                 // A value that cannot be decoded ends parsing, but entries read
@@ -612,12 +611,12 @@ namespace TorleMex.Storage
                         {
                             break; // unexpected
                         }
-                        list.Add((new KeyValuePair<string, object>(key, value)));
+                        list.Add(new KeyValuePair<string, object>(key, value));
 
-                        name = sr.ReadLine();
-                        if (name != null)
+                        line = sr.ReadLine();
+                        if (line != null)
                         {
-                            if (name != ItemDelim)
+                            if (line != ItemDelim)
                             {
                                 // Invalid data.
                                 list.Clear();

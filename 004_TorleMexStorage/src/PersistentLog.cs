@@ -285,8 +285,7 @@ namespace TorleMex.Storage
             }
 
             /// <summary>
-            /// This function empties it what it points at.
-            /// assuming that all the log is closed that has previously been registered on it. 
+            /// Drops the stream of the log that has been closed.
             /// </summary>
             private void LogHasBeenClosed()
             {

@@ -86,7 +86,7 @@ namespace TorleMex.Storage
                 // A duplicate path throws here without registering it again, so the instance that
                 // already holds the path is unaffected.
                 if (OpenedPaths.Contains(path))
-                    throw new UnauthorizedAccessException(string.Format("persistent stream '{0}' is already open", (object)path));
+                    throw new UnauthorizedAccessException(string.Format("persistent stream '{0}' is already open", path));
 
                 OpenedPaths.Add(path);
                 this.path = path;
@@ -314,7 +314,6 @@ namespace TorleMex.Storage
 
         private static IAsyncResult BeginOpenContainer()
         {
-            AsyncCallback action = OpenContainerDone;
             lock (syncLock)
             {
                 // The state moves from waiting to opening under the lock, so Close and
@@ -322,7 +321,7 @@ namespace TorleMex.Storage
                 isStorageContainerWaiting = false;
                 isStorageContainerOpening = true;
             }
-            return storageDevice.BeginOpenContainer(XnaStorageContainerName, XnaStorageContainerName, action, null);
+            return storageDevice.BeginOpenContainer(XnaStorageContainerName, XnaStorageContainerName, OpenContainerDone, null);
         }
 
         private static IAsyncResult OpenStorageContainerBegin(AsyncCallback callback)
@@ -400,9 +399,8 @@ namespace TorleMex.Storage
             {
                 lock (syncLock)
                 {
-                    AsyncCallback action = OpenContainerDone;
                     isStorageContainerOpening = true;
-                    storageDevice.BeginOpenContainer(XnaStorageContainerName, XnaStorageContainerName, action, null);
+                    storageDevice.BeginOpenContainer(XnaStorageContainerName, XnaStorageContainerName, OpenContainerDone, null);
                 }
                 return;
             }
@@ -499,9 +497,7 @@ namespace TorleMex.Storage
                     stream.Seek(0, SeekOrigin.Begin);
                     BinaryWriter writer = new BinaryWriter(fileStream);
                     BinaryReader reader = new BinaryReader(stream);
-                    byte[] streamData = null;
-
-                    streamData = reader.ReadBytes((int) stream.Length);
+                    byte[] streamData = reader.ReadBytes((int) stream.Length);
 
                     stream.Seek(0, SeekOrigin.Begin);
 
@@ -530,18 +526,18 @@ namespace TorleMex.Storage
             {
                 if (container.FileExists(path))
                 {
-                    Stream stream1 = container.OpenFile(path, FileMode.Open, FileAccess.Read);
-                    if (stream1 == null)
+                    Stream fileStream = container.OpenFile(path, FileMode.Open, FileAccess.Read);
+                    if (fileStream == null)
                         throw new InvalidOperationException("file stream was null");
                     int restoredLength = 0;
-                    using (stream1)
+                    using (fileStream)
                     {
                         byte[] buffer = new byte[512];
                         int bytesRead = 0;
                         stream.Seek(0, SeekOrigin.Begin);
                         do
                         {
-                            bytesRead = stream1.Read(buffer, 0, buffer.Length);
+                            bytesRead = fileStream.Read(buffer, 0, buffer.Length);
                             restoredLength += bytesRead;
                             // The data is written from position 0 over the old buffer. SetLength
                             // then cuts the length to the restored byte count. For example, a
@@ -554,7 +550,7 @@ namespace TorleMex.Storage
                     RaiseRestoreCompleted(null);
                 }
                 else
-                    RaiseRestoreCompleted(new FileNotFoundException(string.Format("StorageFile '{0}' doesn't exist", (object)path)));
+                    RaiseRestoreCompleted(new FileNotFoundException(string.Format("StorageFile '{0}' doesn't exist", path)));
             }
             catch (IOException ioex)
             {
@@ -636,7 +632,7 @@ namespace TorleMex.Storage
                 throw new UnauthorizedAccessException("stream is already closed");
 
             if (asyncOperationOutstanding != AsyncOperationType.None)
-                throw new UnauthorizedAccessException(string.Format("storage {0} operation in progress", (object)asyncOperationOutstanding));
+                throw new UnauthorizedAccessException(string.Format("storage {0} operation in progress", asyncOperationOutstanding));
         }
 
         private void SetOutstandingOperation(AsyncOperationType op)
@@ -659,9 +655,9 @@ namespace TorleMex.Storage
             private readonly object state;
             private readonly bool completedSynchronously;
 
-            public OpenStorageContainerResult(bool compl, bool completedSynchronously, object state)
+            public OpenStorageContainerResult(bool isComplete, bool completedSynchronously, object state)
             {
-                this.isComplete = compl;
+                this.isComplete = isComplete;
                 this.state = state;
                 this.completedSynchronously = completedSynchronously;
             }

@@ -135,26 +135,26 @@ namespace TorleMex.Common
 
             public virtual XElement GetXml()
             {
-                var success = new XElement("Event");
+                var eventElement = new XElement("Event");
 
                 // The TimeSpan is written in its XML duration form, such as "PT5S".
-                success.Add(new XAttribute("Time", this.When));
+                eventElement.Add(new XAttribute("Time", this.When));
 
-                success.Add(new XAttribute("Name", this.What));
+                eventElement.Add(new XAttribute("Name", this.What));
 
                 // The asset id attribute appears only for the media subclasses, since only they
                 // set it.
                 if (!string.IsNullOrEmpty(this.MediaAssetId))
                 {
-                    success.Add(new XAttribute("MediaAssetId", this.MediaAssetId));
+                    eventElement.Add(new XAttribute("MediaAssetId", this.MediaAssetId));
                 }
 
                 if (this.Details != null)
                 {
-                    success.Add(this.GetDetailsXml());
+                    eventElement.Add(this.GetDetailsXml());
                 }
 
-                return success;
+                return eventElement;
             }
 
 		    /// <summary>
@@ -421,12 +421,10 @@ namespace TorleMex.Common
                 }
             }
 
-            string fromUriString = uriString;
-
             CurrentPageUri = new Uri(uriString, UriKind.RelativeOrAbsolute);
 
             var pageEvent = new PamEvent(PamEvents.Navigated, StartTime);
-            pageEvent.Details = fromUriString;
+            pageEvent.Details = uriString;
             RecordEvent(pageEvent);
 
             // Uri's != compares by value, so navigating again to the same page leaves only one
@@ -435,8 +433,6 @@ namespace TorleMex.Common
             {
                 BackStack.Push(CurrentPageUri);
             }
-
-            string test = GetBackStack();
         }
 
         /// <summary>
@@ -445,9 +441,9 @@ namespace TorleMex.Common
         /// <param name="message"></param>
         public static void RecordErrorShown(string message)
         {
-            var events = new PamEvent(PamEvents.ErrorShown, StartTime);
-            events.Details = message;
-            RecordEvent(events);
+            var errorEvent = new PamEvent(PamEvents.ErrorShown, StartTime);
+            errorEvent.Details = message;
+            RecordEvent(errorEvent);
         }
 
         /// <summary>
@@ -586,11 +582,11 @@ namespace TorleMex.Common
         /// <param name="exception">The exception.</param>
         public static void RecordUnhandledException(Exception exception, string memory)
         {
-            var exceptionEvents = new PamEvent(PamEvents.Exception, StartTime);
+            var exceptionEvent = new PamEvent(PamEvents.Exception, StartTime);
 
-            exceptionEvents.Details = exception + "\t" + memory;
+            exceptionEvent.Details = exception + "\t" + memory;
 
-            PresenceAnalyticsMonitor.RecordEvent(exceptionEvents);
+            PresenceAnalyticsMonitor.RecordEvent(exceptionEvent);
         }
         #endregion
 
@@ -608,9 +604,9 @@ namespace TorleMex.Common
                 exceptionCause += uri.OriginalString;
             }
 
-            var webexception = new PamEvent(PamEvents.WebException, StartTime);
-            webexception.Details = exceptionCause;
-            PresenceAnalyticsMonitor.RecordEvent(webexception);
+            var webExceptionEvent = new PamEvent(PamEvents.WebException, StartTime);
+            webExceptionEvent.Details = exceptionCause;
+            PresenceAnalyticsMonitor.RecordEvent(webExceptionEvent);
         }
 
         /// <summary>
@@ -754,7 +750,6 @@ namespace TorleMex.Common
         /// <param name="e"></param>
         private static void NavigationServiceNavigated(object sender, NavigationEventArgs e)
         {
-            NavigationService service = (NavigationService)sender;
         }
 
         /// <summary>
@@ -767,22 +762,21 @@ namespace TorleMex.Common
                 // Each Push adds to the stack, and no code here removes an entry.
                 Events.Push(pe);
 
-                string what = pe.What.ToString();
-
                 if (null != pe.Details)
                 {
-                    string detailsType = pe.Details.GetType().ToString();
-                    string details = pe.GetDetailsXml().ToString(SaveOptions.DisableFormatting);
+                    // Building the details here makes details that can't be written as XML throw
+                    // when the event is recorded.
+                    pe.GetDetailsXml();
                 }
             }
         }
 
         private static void KinectDeviceStatusChanged(object sender, KinectDeviceStatusChangedEventArgs e)
         {
-            var ddsce = new PamEvent(PamEvents.KinectStatusChanged, StartTime);
-            ddsce.Details = Kinect.DeviceStatus;
+            var statusEvent = new PamEvent(PamEvents.KinectStatusChanged, StartTime);
+            statusEvent.Details = Kinect.DeviceStatus;
 
-            PresenceAnalyticsMonitor.RecordEvent(ddsce);
+            PresenceAnalyticsMonitor.RecordEvent(statusEvent);
         }
 
         /// <summary>
@@ -811,11 +805,7 @@ namespace TorleMex.Common
         {
             if (null != page && null != page.NavigationService)
             {
-                NavigationService service = page.NavigationService;
-
-                Uri uri = service.Source;
-
-                return uri;
+                return page.NavigationService.Source;
             }
 
             return null;

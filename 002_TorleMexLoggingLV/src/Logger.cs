@@ -485,10 +485,6 @@ namespace TorleMex.LoggingLV {
             // line. A null message throws here.
             for (int i = 0; i < message.Length; ) {
                 int n = Math.Min(256, message.Length - i);
-                // This guard cannot fire while the loop condition holds, since n is then at least
-                // 1.
-                if (n <= 0)
-                    break;
                 Console.Out.Write(message.Substring(i, n));
                 i += n;
             }
